@@ -12,7 +12,7 @@ namespace ObleRio.BackupPlanlayici
     {
         private readonly Label _status = new Label();
 
-        protected Panel Body { get; private set; }
+        protected readonly Panel Body = new Panel { Dock = DockStyle.Fill, Padding = new Padding(12) };
 
         public string Status
         {
@@ -29,7 +29,7 @@ namespace ObleRio.BackupPlanlayici
             StartPosition = FormStartPosition.CenterScreen;
             BackColor = Color.FromArgb(244, 246, 248);
 
-            Panel head = new Panel { Dock = DockStyle.Top, Height = 64, BackColor = Color.White, Padding = new Padding(14, 8, 14, 8) };
+            Panel head = new Panel { Dock = DockStyle.Top, Height = 64, BackColor = Color.White };
             Label t = new Label
             {
                 Text = title,
@@ -53,8 +53,6 @@ namespace ObleRio.BackupPlanlayici
             _status.Padding = new Padding(10, 5, 10, 0);
             _status.ForeColor = Ky.Gray;
             _status.BackColor = Color.White;
-
-            Body = new Panel { Dock = DockStyle.Fill, Padding = new Padding(12) };
 
             // Body is added first so that it docks last and fills what the header and the
             // status line leave.
