@@ -283,8 +283,10 @@ namespace ObleRio.BackupPlanlayici
             {
                 b.AppendLine();
                 b.AppendLine("-- Bildiriş (Database Mail qurulmalıdır):");
+                // EXEC takes no expression as an argument, so the body is built in a variable first.
+                b.AppendLine("DECLARE @body NVARCHAR(MAX) = N'Yedək uğurla yaradıldı: ' + @file;");
                 b.AppendLine("EXEC msdb.dbo.sp_send_dbmail @recipients = N'" + Sq(mail) + "',");
-                b.AppendLine("  @subject = N'[" + Sq(baza) + "] yedəkləmə tamamlandı', @body = N'Yedək uğurla yaradıldı: ' + @file;");
+                b.AppendLine("  @subject = N'[" + Sq(baza) + "] yedəkləmə tamamlandı', @body = @body;");
             }
             b.AppendLine();
             b.AppendLine("/* ---------- backup_" + baza + ".bat (Task Scheduler bura işarə edir) ----------");

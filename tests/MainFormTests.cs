@@ -108,7 +108,9 @@ namespace ObleRio.BackupPlanlayici.Tests
                                 "REPLACE(CONVERT(NVARCHAR(8), GETDATE(), 108), ':', '') + N'.bak';", s);
                 Assert.Contains("BACKUP DATABASE [anbar] TO DISK = @file", s);
                 Assert.Contains("RESTORE VERIFYONLY FROM DISK = @file WITH CHECKSUM;", s);
+                Assert.Contains("DECLARE @body NVARCHAR(MAX) = N'Yedək uğurla yaradıldı: ' + @file;", s);
                 Assert.Contains("EXEC msdb.dbo.sp_send_dbmail @recipients = N'admin@mail.example',", s);
+                Assert.Contains("[anbar] yedəkləmə tamamlandı', @body = @body;", s);
                 Assert.Contains(@"sqlcmd -S DB-7\INST -E -b -i ""E:\Yedek\anbar\backup_anbar.sql""", s);
                 Assert.Contains(@"forfiles /P ""E:\Yedek\anbar"" /M anbar_*.bak /D -14 /C ""cmd /c del @path""", s);
                 Assert.Contains(@"-- schtasks /Create /SC DAILY /ST 23:30 /TN ""ObleRio\Yedek_SQL_anbar"" " +
