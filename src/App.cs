@@ -189,8 +189,7 @@ namespace ObleRio.BackupPlanlayici
                 // Tab index 0 is always the MS SQL page because BuildSql is added first in the
                 // constructor; a change to the tab order must also be made here, in Save and in
                 // PrepareShot.
-                string s = _tabs.SelectedIndex == 0 ? BuildSqlScript(taskOnly) : BuildPgScript(taskOnly);
-                _out.Text = s;
+                _out.Text = _tabs.SelectedIndex == 0 ? BuildSqlScript(taskOnly) : BuildPgScript(taskOnly);
                 _out.Select(0, 0);
                 Status = (_tabs.SelectedIndex == 0 ? "MS SQL" : "PostgreSQL") +
                     (taskOnly ? " tapşırıq əmri hazırdır (önizləmə — icra olunmur)."
